@@ -258,6 +258,12 @@ public class Controller : MonoBehaviour
             PlaySoundEffect (reject);
             gallery.gameObject.SetActive (true);
         }
+        else if (Input.GetButtonDown ("Accept") && virtualKeyboard.GetSequenceName() != String.Empty)
+        {
+            OpenNewSequence();
+            PlaySoundEffect (capture);
+            gallery.gameObject.SetActive (true);
+        }
     }
 
     void ProcessPickerInput ()
@@ -267,6 +273,7 @@ public class Controller : MonoBehaviour
             picker.Close();
             PlaySoundEffect (capture);
             gallery.gameObject.SetActive (true);
+            OpenExistingSequence (picker.GetHighlightedSequence());
         }
         else if (Input.GetButtonDown ("Reject"))
         {

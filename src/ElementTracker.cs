@@ -40,6 +40,7 @@ public class ElementTracker : MonoBehaviour
 
     public void PrintPositionalDataAtGuid (string guid)
     {
+        Debug.Log (name + " at GUID " + guid + ":\n" + keyTransforms [guid].ToString());
     }
 
     public void ArrangeByActiveTransform()

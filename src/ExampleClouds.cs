@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using libpminterop;
 
 public class ExampleClouds : MonoBehaviour
 {
@@ -456,7 +457,7 @@ public class ExampleClouds : MonoBehaviour
                 Vector3.zero, 
                 0.0f);
         }
-        registrar.Register(folder + "/" + reading);
+        StartCoroutine(registrar.Register(folder + "/" + reading));
     }
     private void RegisterAgainstCluster()
     {

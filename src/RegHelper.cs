@@ -27,9 +27,8 @@ public class RegHelper : MonoBehaviour
 
     public static void DebugLogTimeSinceFloat(float startTime, string message)
     {
-        // The elapsed time is computed but never logged or returned, so calling this has no
-        // visible effect.
         float time = Time.realtimeSinceStartup - startTime;
+        Debug.Log(message + " (" + time + " s)");
     }
 
     /// <summary>
@@ -248,8 +247,7 @@ public class RegHelper : MonoBehaviour
     }
 
     /// <summary>
-    /// Formats an array as rows for debugging; the built string is never logged, so nothing is
-    /// printed.
+    /// Formats an array as rows for debugging and logs it.
     /// </summary>
     public static void DebugLogArray(float[] array, int width = 0,
         string prefix = "", int maxIndex = -1)
@@ -291,6 +289,7 @@ public class RegHelper : MonoBehaviour
             }
             s += "\n";
         }
+        Debug.Log(s);
     }
 
     public static void DebugLogVersion()

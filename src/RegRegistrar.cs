@@ -2,7 +2,8 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using PM;
+using libpminterop;
+using static libpminterop.PM;
 
 /// <summary>
 /// Unity component that registers stored reference meshes against depth clusters and keeps the

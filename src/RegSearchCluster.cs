@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using PM;     // LibPM for the ICP.
+using libpminterop;     // LibPM for the ICP.
 
 /// <summary>
 /// Coarse spatial index: top-level keys are bucket centres and each child holds the points that lie
@@ -141,5 +141,6 @@ public class RegSearchCluster
             min = Mathf.Min(min, current);
             max = Mathf.Max(max, current);
         }
+        Debug.Log("RegSearchCluster: " + clusterDict.Count + " buckets of " + min + " to " + max + " points, " + total + " points in all.");
     }
 }
