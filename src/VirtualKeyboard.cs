@@ -16,10 +16,11 @@ public class VirtualKeyboard : MonoBehaviour
         Refresh();
     }
 
+    /// <summary>Opens with an empty name.</summary>
     public void Open()
     {
         gameObject.SetActive (true);
-        Refresh();
+        Initialise();
     }
 
     public void Close()
