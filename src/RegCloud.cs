@@ -7,7 +7,7 @@ using libpminterop;
 /// </summary>
 public class RegCloud : MonoBehaviour
 {
-    public static GameObject prefab;                 // Template of a cloud's renderer, set by the scene.
+    public static GameObject prefab;                 // The renderer's template, set by the scene; drawing is the engine's.
 
     public PM.DataPoints points;
     public Color colour = Color.white;
