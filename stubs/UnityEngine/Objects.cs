@@ -133,7 +133,6 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => children.Count;
 
         /// <summary>Rotates by the Euler angles about the object's own axes.</summary>
         public void Rotate(Vector3 eulers) { localRotation = localRotation * Quaternion.Euler(eulers); }
@@ -185,9 +184,8 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        /// <summary>The clip last played; there is no sound device.</summary>
-        public AudioClip lastPlayed;
-        public void Play() { lastPlayed = clip; }
+        /// <summary>There is no sound device.</summary>
+        public void Play() { }
     }
 
     public class Texture2D : Object
