@@ -465,9 +465,9 @@ public class Controller : MonoBehaviour
             }
             else
             {
-                // With no files the filename stays empty and registration is still started with
-                // it.
+                // With no files there is nothing to register, so no registration is started.
                 Debug.Log ("Cannot register against file. No filenames found. Please add files to the file list.");
+                return;
             }
         }
         else

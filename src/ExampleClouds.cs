@@ -940,8 +940,8 @@ public class ExampleClouds : MonoBehaviour
             this.savedMatrix = this.currentMatrix;
             RegHelper.DebugLogMatrix(this.savedMatrix, "Saved current transformation");
         }
-        // load hint transformation matrix
-        else if (Input.GetKeyDown(KeyCode.L))
+        // load hint transformation matrix (L reloads the clouds)
+        else if (Input.GetKeyDown(KeyCode.T))
         {  
             this.savedMatrix = getSampleMatrix();
             RegHelper.DebugLogMatrix(this.savedMatrix, "Load hint transformation");

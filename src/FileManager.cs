@@ -138,6 +138,7 @@ public class FileManager
         screenshot.Apply();
 
         byte[] data = screenshot.EncodeToPNG();
+        Object.Destroy (screenshot);
         File.WriteAllBytes (filepath, data);
         return filepath;
     }

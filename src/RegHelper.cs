@@ -268,9 +268,8 @@ public class RegHelper : MonoBehaviour
         int height = 1;
         if (width != 0)
         {
-            // Integer division drops a partial final row; with 10 values and width 3 the height is
-            // 3, so index 9 is never shown.
-            height = maxIndex / width;
+            // Rounded up so a partial final row is kept; with 10 values and width 3 the height is 4.
+            height = (maxIndex + width - 1) / width;
         }
 
         int index = -1;
@@ -318,9 +317,8 @@ public class RegHelper : MonoBehaviour
         PM.DataPoints reading, out PM.DataPoints reading_out)
     {
 
-        // Only the reference is copied, so the same points object is transformed in place and
-        // reading and reading_out save the same points.
-        reading_out = reading;
+        // reading_out is a copy, so the caller's reading keeps its points and is saved unmoved.
+        reading_out = new PM.DataPoints(reading.features, reading.featureLabels, reading.descriptors, reading.descriptorLabels);
 
         PM.ICP icp = new PM.ICP();
         icp.setDefault();

@@ -21,9 +21,8 @@ public class RegKinect : MonoBehaviour
         _Sensor = Windows.Kinect.KinectSensor.GetDefault();
         if (!_Sensor.IsOpen) _Sensor.Open();
 
-        // GameObject.Find returns null for an unknown name, which throws here before the manager
-        // null check is reached.
-        manager = (DepthSourceManager)GameObject.Find(managerName).GetComponent("DepthSourceManager");
+        // GameObject.Find returns null for an unknown name, which the null check below reports.
+        manager = (DepthSourceManager)GameObject.Find(managerName)?.GetComponent("DepthSourceManager");
         if (manager == null) throw new UnityException("Could not initialise sensor. DepthSourceManager not found.");
 
         RegKinect.addBoundaryPoints = addBoundaryPoints;

@@ -342,6 +342,8 @@ public class RegRegistrar : MonoBehaviour
         {
             ror++;
             Debug.Log(ror + ": " + refKey);
+            // A key skipped by AddReference has no mesh; it stays unassigned and is reported below.
+            if (!reference.ContainsKey(refKey)) continue;
 
             PM.DataPoints refPoints = reference[refKey];
             if (saveIntermediate)
@@ -388,11 +390,11 @@ public class RegRegistrar : MonoBehaviour
                     }
                     intermediatePrefix = oldPrefix;
 
-                    // bestRotationByY is null when every rotation scored infinity, which would
-                    // make GetScore below throw.
+                    // bestRotationByY is null when every rotation scored infinity; the pair then
+                    // scores infinity and is never picked.
                     RegTransform rt = bestRotationByY;
                     pairTransform[ror, c] = rt;
-                    float currentScore = rt.GetScore("upright");
+                    float currentScore = rt == null ? float.PositiveInfinity : rt.GetScore("upright");
                     // Keeps the lowest and second-lowest "upright" scores, where lower means a
                     // better match.
                     if (currentScore < bestScore)
@@ -450,8 +452,8 @@ public class RegRegistrar : MonoBehaviour
                 RegClusterList.list[bestIndex].isAssigned = true;
             }
 
-            // Update for UI.
-            progress = ror;
+            // Update for UI: only a reference given a cluster counts as found.
+            if (bestIndex != -1) progress = ror;
             yield return new WaitForFixedUpdate();
         }
 

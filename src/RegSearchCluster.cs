@@ -80,7 +80,7 @@ public class RegSearchCluster
 
     private void AddPointToDict(Vector3 point)
     {
-        clusterDict.Add(point, null);
+        clusterDict[point] = null;                  // A point already held stays held once.
     }
 
     public void AddPoint(Vector3 point)

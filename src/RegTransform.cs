@@ -86,7 +86,7 @@ public class RegTransform
     // Dumper.
     //
 
-    public string ToString()
+    public override string ToString()
     {
         string strPos = position.ToString();
         string strRot = rotation.ToString();

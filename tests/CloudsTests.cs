@@ -82,6 +82,8 @@ public class CloudsTests
         Run("R");
         Near(target, Centre(Cloud("Reading Out Cloud")), 0.02f);
         Assert.Contains("Saved current transformation (16 values):\n1.0", Console(() => Run("S")).Replace("-0.0", "0.0"));
+        Assert.Contains("Load hint transformation (16 values):\n1.0 0.0 0.0 -253.0", Console(() => Run("T")).Replace("-0.0", "0.0"));
+        Run("S");
         Run("M");    // M does not reload the Out cloud first, so the result moves it once more
         Vector3 twice = target - new Vector3(0.6f, 0.3f, -0.4f);
         Near(twice, Centre(Cloud("Reading Out Cloud")), 0.02f);

@@ -71,7 +71,8 @@ public class CoreTests
         {
             RegSearchCluster cluster = new RegSearchCluster(radius);
             for (int x = 0; x <= 20; x++) cluster.AddPoint(new Vector3(x, 0, 0));
-            Assert.Equal(21, cluster.Total());
+            cluster.AddPoint(new Vector3(7, 0, 0));    // a point held already
+            Assert.Equal(22, cluster.Total());
             Assert.Equal(0.2f, cluster.FindClosestDistance(new Vector3(7.2f, 0, 0), Matrix4x4.identity), 4);
             Assert.Equal(0.5f, cluster.FindClosestDistance(new Vector3(7.5f, 0, 0), shift), 4);
             Assert.Equal(5f, cluster.FindClosestDistance(new Vector3(-4f, 0, 0), shift), 4);

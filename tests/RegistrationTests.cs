@@ -66,6 +66,29 @@ public class RegistrationTests
     }
 
     [Fact]
+    public void Register_leaves_unplaced_a_reference_that_fits_no_object_or_has_no_config()
+    {
+        // A mesh with fewer points than every cluster scores no turn: it is neither placed nor found.
+        RegRegistrar registrar = Registrar(("Post", Post().Take(200).ToList()), ("Wall", Wall()));
+        string scan = Vtk("scan.vtk", Moved(Wall(), new Vector3(0, 60, 3)).Concat(Post()).ToList());
+        Assert.Equal(new[] { -1, 1, -1 }, Register(registrar, scan));
+        Assert.False(registrar.IsRegistering());
+        registrar.GetLatestPosition("Post", out RegTransform post);
+        Assert.False(post.isVisible);
+        Assert.True(registrar.GetLatestPosition("Wall", out RegTransform wall));
+        Near(new Vector3(50, 53, 200.15f), wall.position);
+
+        // A key that AddReference skipped for its empty config.
+        registrar = Registrar(("Wall", Wall()));
+        registrar.orderedRefKeyList.Insert(0, "Post");
+        registrar.count = 2;
+        registrar.AddReference("Post", Ply("Post.ply", Post()), string.Empty, Vector3.zero, Vector3.zero, 5f);
+        Assert.Equal(new[] { -1, 1, -1 }, Register(registrar, scan));
+        Assert.False(registrar.GetLatestPosition("Post", out _));
+        Assert.True(registrar.GetLatestPosition("Wall", out wall) && wall.isVisible);
+    }
+
+    [Fact]
     public void Setup_refuses_a_count_unlike_the_key_list()
     {
         CleanSlate();
