@@ -67,20 +67,15 @@ public static class RegConverter
     // 4x4 of translation * rotation (Unity Euler angles, degrees) * scale.
     public static SWIGTYPE_p_Eigen__MatrixT_float_Eigen__Dynamic_Eigen__Dynamic_t PositionEulerScaleToMatrix(Vector3 position, Vector3 euler, Vector3 scale)
     {
-        float[,] r = Quaternion.Euler(euler).ToMatrix();
-        float[] s = new float[] { scale.x, scale.y, scale.z };
+        Matrix4x4 trs = Matrix4x4.TRS(position, Quaternion.Euler(euler), scale);
         float[,] m = new float[4, 4];
-        for (int row = 0; row < 3; row++)
+        for (int row = 0; row < 4; row++)
         {
-            for (int col = 0; col < 3; col++)
+            for (int col = 0; col < 4; col++)
             {
-                m[row, col] = r[row, col] * s[col];
+                m[row, col] = trs[row, col];
             }
         }
-        m[0, 3] = position.x;
-        m[1, 3] = position.y;
-        m[2, 3] = position.z;
-        m[3, 3] = 1;
         return Array2dToMatrix(m, 4, 4);
     }
 
@@ -93,18 +88,10 @@ public static class RegConverter
     public static RegTransform MatrixToRegTransform(SWIGTYPE_p_Eigen__MatrixT_float_Eigen__Dynamic_Eigen__Dynamic_t m, float timestamp)
     {
         float[,] a = MatrixToArray2d(m);
-        float[,] rotation = new float[3, 3];
-        for (int row = 0; row < 3; row++)
-        {
-            for (int col = 0; col < 3; col++)
-            {
-                rotation[row, col] = a[row, col];
-            }
-        }
         RegTransform rt = new RegTransform();
         rt.isVisible = true;
         rt.position = new Vector3(a[0, 3], a[1, 3], a[2, 3]);
-        rt.rotation = Quaternion.FromMatrix(rotation);
+        rt.rotation = MatrixToUnity4x4(m).rotation;
         rt.timestamp = timestamp;
         return rt;
     }

@@ -122,7 +122,7 @@ namespace UnityEngine
         }
 
         /// <summary>The 3x3 rotation matrix, [row, col], of the normalised quaternion.</summary>
-        public float[,] ToMatrix()
+        internal float[,] ToMatrix()
         {
             float n = (float)Math.Sqrt(x * x + y * y + z * z + w * w);
             if (n < 1e-12f) n = 1f;
@@ -136,7 +136,7 @@ namespace UnityEngine
         }
 
         /// <summary>The rotation of a 3x3 rotation matrix, [row, col].</summary>
-        public static Quaternion FromMatrix(float[,] m)
+        internal static Quaternion FromMatrix(float[,] m)
         {
             double trace = m[0, 0] + m[1, 1] + m[2, 2];
             double qw, qx, qy, qz;
@@ -179,6 +179,32 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 identity => new Matrix4x4();
+
+        /// <summary>Translation * rotation * scale.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            float[,] r = q.ToMatrix();
+            float[] scale = { s.x, s.y, s.z }, translation = { pos.x, pos.y, pos.z };
+            Matrix4x4 m = identity;
+            for (int row = 0; row < 3; row++)
+            {
+                for (int col = 0; col < 3; col++) m[row, col] = r[row, col] * scale[col];
+                m[row, 3] = translation[row];
+            }
+            return m;
+        }
+
+        /// <summary>The rotation of the upper 3x3.</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                float[,] r = new float[3, 3];
+                for (int row = 0; row < 3; row++)
+                    for (int col = 0; col < 3; col++) r[row, col] = this[row, col];
+                return Quaternion.FromMatrix(r);
+            }
+        }
 
         /// <summary>Rotation and translation applied to a point; the projective row is ignored.</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
