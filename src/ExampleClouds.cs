@@ -264,7 +264,7 @@ public class ExampleClouds : MonoBehaviour
         ReloadAllCloudsFromFiles();
         // Sensor setup runs after the file clouds are loaded, so a failure there does not stop the
         // file-based clouds from appearing.
-        RegKinect.Initialise(base.name, false);
+        RegKinect.Initialise(name, false);
     }
     
 
@@ -439,7 +439,7 @@ public class ExampleClouds : MonoBehaviour
     // ----- registration of clusters -----
     private void RegisterAgainstRegistrar()
     {
-        RegRegistrar registrar = base.GetComponent<RegRegistrar>();
+        RegRegistrar registrar = GetComponent<RegRegistrar>();
         registrar.Clear();
         registrar.Setup();
 
@@ -695,7 +695,7 @@ public class ExampleClouds : MonoBehaviour
         string prefix = (ippFactor * 100).ToString("0000");
         if (result != null)
         {
-            result.save("ipp_" + prefix+ string.Empty + keyCount + ".vtk");
+            result.save("ipp_" + prefix + keyCount + ".vtk");
         }
         return result;
     }
