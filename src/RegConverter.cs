@@ -87,11 +87,11 @@ public static class RegConverter
     // A visible pose: the translation column and the rotation of the 3x3.
     public static RegTransform MatrixToRegTransform(SWIGTYPE_p_Eigen__MatrixT_float_Eigen__Dynamic_Eigen__Dynamic_t m, float timestamp)
     {
-        float[,] a = MatrixToArray2d(m);
+        Matrix4x4 pose = MatrixToUnity4x4(m);
         RegTransform rt = new RegTransform();
         rt.isVisible = true;
-        rt.position = new Vector3(a[0, 3], a[1, 3], a[2, 3]);
-        rt.rotation = MatrixToUnity4x4(m).rotation;
+        rt.position = new Vector3(pose[0, 3], pose[1, 3], pose[2, 3]);
+        rt.rotation = pose.rotation;
         rt.timestamp = timestamp;
         return rt;
     }
